@@ -295,9 +295,10 @@ namespace GHRadialDrawer
         }
 
         /// <summary>
-        /// Appends each selected catalogue item that is not already chosen, matched by Id.
-        /// FindOpenSector counts the list as it grows, so several items added in one pass see the
-        /// ones added before them.
+        /// Inserts each selected catalogue item that is not already chosen, matched by Id, after the
+        /// last item of its sector, so the list stays grouped by ascending sector. FindOpenSector
+        /// counts the list as it grows, so several items added in one pass see the ones added
+        /// before them.
         /// </summary>
         private void OnAddClicked(object sender, EventArgs e)
         {
@@ -307,7 +308,7 @@ namespace GHRadialDrawer
                 if (item == null) continue;
                 if (_favItems.Exists(x => x.Id == item.Id)) continue;
                 item.Sector = _panel.FindOpenSector();
-                _favItems.Add(item);
+                _favItems.Insert(_favItems.FindLastIndex(x => x.Sector <= item.Sector) + 1, item);
             }
             _panel.Invalidate();
         }

@@ -849,9 +849,9 @@ namespace GHRadialDrawer
         List<SectorEntry> ss = FavoritesConfig.LoadSectorEntries();
         // Duplicates are refused across all sectors, not just the target one.
         foreach (SectorEntry z in ss) if (z.Id == id) return "「" + name + "」已在常用清单中，未重复添加";
-        // Capacity comes from the radial layout only for the Orbit style; other styles allow 24
+        // Capacity comes from the radial layout only for the ring style; other styles allow 24
         // per sector.
-        int cap = MenuStyles.CurrentKind == MenuKind.Orbit ? RadialMenuLayout.SectorTotalCapacity() : 24;
+        int cap = MenuStyles.CurrentKind == MenuStyleKind.Radial ? RadialMenuLayout.SectorTotalCapacity() : 24;
         int span = 0;
         foreach (SectorEntry z in ss) if (z.Sector == sector) span++;
         if (span >= cap) return "分区 " + sector + " 已满（" + cap + " 个），未能添加「" + name + "」";
@@ -1617,7 +1617,7 @@ namespace GHRadialDrawer
         // count.
         if (srcSec != sector)
         {
-          int cap = MenuStyles.CurrentKind == MenuKind.Orbit ? RadialMenuLayout.SectorTotalCapacity() : 24;
+          int cap = MenuStyles.CurrentKind == MenuStyleKind.Radial ? RadialMenuLayout.SectorTotalCapacity() : 24;
           int span = 0;
           foreach (SectorEntry z in ss) if (z.Sector == sector) span++;
           if (span >= cap) return "分区 " + sector + " 已满（" + cap + " 个），未能移动「" + name + "」";
