@@ -58,22 +58,6 @@ namespace GHRadialDrawer
         public static List<FavoriteEntry> Resolve(out int[] sectorSizes)
         {
             List<SectorEntry> entries = LoadSectorEntries();
-            // The fallback applies only when no line parsed; a file whose GUIDs all name
-            // uninstalled components still counts and yields an empty result.
-            if (entries.Count == 0)
-            {
-                entries = new List<SectorEntry>();
-                List<Guid> defaults = DefaultFavoriteIds();
-                // With all 14 default names installed, sectors 0 to 5 get two entries and sectors
-                // 6 and 7 get one.
-                for (int i = 0; i < defaults.Count; i++)
-                {
-                    SectorEntry se = new SectorEntry();
-                    se.Sector = i % 8;   // 默认清单：直接铺到 8 个扇区
-                    se.Id = defaults[i];
-                    entries.Add(se);
-                }
-            }
 
             Dictionary<Guid, IGH_ObjectProxy> proxyById = new Dictionary<Guid, IGH_ObjectProxy>();
             foreach (IGH_ObjectProxy p in Instances.ComponentServer.ObjectProxies)
@@ -230,9 +214,8 @@ namespace GHRadialDrawer
             try
             {
                 string file = FavoritesFile;
-                // A missing file, or a failure while reading it, returns an empty list, which
-                // makes Resolve use the defaults.
-                if (!File.Exists(file)) return result;
+                // A missing file, or a failure while reading it, gives the defaults below.
+                if (!File.Exists(file)) return WithDefaults(result);
 
                 int legacySector = 0;
                 string[] lines = File.ReadAllLines(file);
@@ -276,6 +259,27 @@ namespace GHRadialDrawer
                 }
             }
             catch { }
+            return WithDefaults(result);
+        }
+
+        // The fallback applies only when no line parsed; a file whose GUIDs all name uninstalled
+        // components still counts and yields an empty result. Collecting and organising read the
+        // entries too, so they start from the defaults that the popup shows.
+        private static List<SectorEntry> WithDefaults(List<SectorEntry> result)
+        {
+            if (result.Count == 0)
+            {
+                List<Guid> defaults = DefaultFavoriteIds();
+                // With all 14 default names installed, sectors 0 to 5 get two entries and sectors
+                // 6 and 7 get one.
+                for (int i = 0; i < defaults.Count; i++)
+                {
+                    SectorEntry se = new SectorEntry();
+                    se.Sector = i % 8;   // 默认清单：直接铺到 8 个扇区
+                    se.Id = defaults[i];
+                    result.Add(se);
+                }
+            }
             return result;
         }
 

@@ -79,7 +79,7 @@ namespace GHRadialDrawer
 
     internal static class MenuPaint
     {
-        public const string EditHint = "整理模式：拖动重排，拖到 × 删除，Esc 退出";
+        public const string EditHint = "拖动重排，拖到 × 删除，Esc 退出";
         public static readonly Font TextFont = new Font(FontFamily.GenericSansSerif, 9f);
 
         // 圆角小标签：左上角位于 at

@@ -386,6 +386,9 @@ namespace GHRadialDrawer
       // drag set up next survives; the canvas is not repainted here.
       Cancel(false);
       _dragEntry = item;
+      // The press that picked the item (seen by the filter or the poll, in either order) is not a
+      // drop: the poll and the filter both read it as already handled.
+      _prevLDown = true;
       if (_ghost == null || _ghost.IsDisposed) _ghost = new DragGhostForm();
       // The ghost window shows the item's icon and tracks the cursor in screen coordinates.
       _ghost.SetIcon(item.Icon);
@@ -1404,7 +1407,7 @@ namespace GHRadialDrawer
     {
       // Returning true makes the filter swallow the button-down so the canvas never sees it; the
       // checks follow the poll's priority order.
-      if (_dragEntry != null) { DropAtCursor(); return true; }
+      if (_dragEntry != null) { if (!_prevLDown) DropAtCursor(); return true; }
       if (_collectActive) return true;
       if (_stowArmed) return true;   // 收纳候选拖动中吃掉
       if (_editDragActive) return true;          // 重排拖动中吃掉

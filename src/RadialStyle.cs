@@ -135,8 +135,8 @@ namespace GHRadialDrawer
 
         public RectangleF DeleteZoneRect(PointF anchor, SizeF winSize)
         {
-            float hub = RadialMenuLayout.HubRadius;
-            return new RectangleF(anchor.X - hub, anchor.Y - hub, 2f * hub, 2f * hub);
+            float h = RadialMenuLayout.HubRadius * 0.7f;   // 内接于中心圆，不压住第一圈的斜向图标
+            return new RectangleF(anchor.X - h, anchor.Y - h, 2f * h, 2f * h);
         }
 
         public void RenderEdit(Graphics g, List<FavoriteEntry> items, int[] sectorSizes,
