@@ -13,7 +13,7 @@ namespace GHRadialDrawer
 {
     internal class ListStyle : IMenuStyle
     {
-        private const float ColumnWidth = 150f;
+        private const float ColumnWidth = 120f;
         private const float RowHeight = RadialMenuLayout.IconSize + 6f;
         private const float Pad = 6f;
         private const float StripHeight = 30f;
@@ -79,7 +79,7 @@ namespace GHRadialDrawer
             if (canvasPos.X >= anchor.X + winSize.Width) sector = Math.Min(cols, MaxSectors - 1);
             else sector = Math.Max(0, Math.Min(cols - 1, (int)Math.Floor((canvasPos.X - anchor.X - Pad) / ColumnWidth)));
             int count = sector < sectorSizes.Length ? sectorSizes[sector] : 0;
-            int slot = (int)Math.Floor((canvasPos.Y - anchor.Y - Pad) / RowHeight + 0.5f);
+            int slot = (int)Math.Floor((canvasPos.Y - anchor.Y - Pad) / RowHeight);
             posInSector = Math.Max(0, Math.Min(count, slot));
         }
 
