@@ -210,15 +210,9 @@ namespace GHRadialDrawer
             var byId = new Dictionary<Guid, ProxyItem>();
             // If two proxies share a Guid, the later one replaces the earlier in the lookup.
             foreach (var p in _allItems) byId[p.Id] = p;
+            // With no saved layout, LoadSectorEntries gives the defaults spread round-robin over 8
+            // sectors.
             var saved = FavoritesConfig.LoadSectorEntries();
-            // With no saved layout, the defaults are spread round-robin over 8 sectors: 10
-            // defaults land in sectors 0 to 7, then 0 and 1, because saved.Count is read before
-            // each add.
-            if (saved.Count == 0)
-            {
-                foreach (var e in DefaultFavorites.Resolve())
-                    saved.Add(new SectorEntry { Sector = saved.Count % 8, Id = e.Guid });
-            }
             foreach (var entry in saved)
             {
                 ProxyItem item;

@@ -64,25 +64,31 @@ namespace GHRadialDrawer
             int n = RadialMenuLayout.SectorCount;
             sector = ((int)Math.Round((deg + 90.0) / RadialMenuLayout.SectorAngle) % n + n) % n;
             int count = sector < sectorSizes.Length ? sectorSizes[sector] : 0;
-            int slots = Math.Min(count + 1, RadialMenuLayout.SectorTotalCapacity());
+            PointF[] slots = SectorSlots(sector, Math.Min(count + 1, RadialMenuLayout.SectorTotalCapacity()));
             posInSector = 0;
             float best = float.MaxValue;
-            for (int q = 0; q < slots; q++)
+            for (int q = 0; q < slots.Length; q++)
             {
-                PointF p = GetInsertionPoint(sector, q, slots, anchor, winSize);
-                float dx = canvasPos.X - p.X, dy = canvasPos.Y - p.Y;
+                float dx = canvasPos.X - anchor.X - slots[q].X, dy = canvasPos.Y - anchor.Y - slots[q].Y;
                 if (dx * dx + dy * dy < best) { best = dx * dx + dy * dy; posInSector = q; }
             }
         }
 
         public PointF GetInsertionPoint(int sector, int pos, int count, PointF anchor, SizeF winSize)
         {
+            PointF[] pts = SectorSlots(sector, count);
+            PointF p = pts[Math.Max(0, Math.Min(pos, pts.Length - 1))];
+            return new PointF(anchor.X + p.X, anchor.Y + p.Y);
+        }
+
+        // 只有该扇区放 count 个电池时的各位置（相对中心）
+        private static PointF[] SectorSlots(int sector, int count)
+        {
             int[] sizes = new int[RadialMenuLayout.SectorCount];
             sizes[sector] = count;
             PointF[] pts = new PointF[Math.Max(count, 1)];
             RadialMenuLayout.ComputeSector(sizes, pts);
-            PointF p = pts[Math.Max(0, Math.Min(pos, pts.Length - 1))];
-            return new PointF(anchor.X + p.X, anchor.Y + p.Y);
+            return pts;
         }
 
         public void Render(Graphics g, List<FavoriteEntry> items, int[] sectorSizes,
