@@ -172,6 +172,15 @@ namespace GHRadialDrawer
             return new Button { Text = text, Location = new Point(x, y), Size = new Size(width, 30) };
         }
 
+        /// <summary>
+        /// The catalogue icons are this dialog's own clones, so they are freed with it.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) foreach (var p in _allItems) if (p.Icon != null) p.Icon.Dispose();
+            base.Dispose(disposing);
+        }
+
         // ---------------- 数据加载 ----------------
         private void LoadData()
         {

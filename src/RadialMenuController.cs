@@ -1100,6 +1100,7 @@ namespace GHRadialDrawer
       _collectArmed = false;
       _collectProxyGuid = Guid.Empty;
       _collectName = null;
+      if (_collectIcon != null) _collectIcon.Dispose();
       _collectIcon = null;
       // 复位快照一并清除
       _snapInstanceGuid = Guid.Empty;
@@ -1236,6 +1237,7 @@ namespace GHRadialDrawer
     // 命中时立即抓取源电池图标快照，供幽灵预览使用
     private void SetGhostIconFromObject(IGH_DocumentObject obj)
     {
+      if (_collectIcon != null) _collectIcon.Dispose();
       _collectIcon = null;
       if (obj == null) return;
       try

@@ -74,7 +74,9 @@ namespace GHRadialDrawer.Tests
                 Fresh();
                 OpenAt(new PointF(400, 300));
                 MoveTo(Item("Panel"));
-                Xdo("click 1");
+                // A press held across idle ticks picks the item and is not also its drop.
+                Xdo("mousedown 1");
+                Xdo("mouseup 1");
                 Assert.Contains(Application.OpenForms.OfType<DragGhostForm>(), f => f.Visible);
                 MoveTo(new PointF(600, 450));
                 Xdo("click 1");
