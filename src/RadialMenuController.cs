@@ -141,7 +141,7 @@ namespace GHRadialDrawer
     private bool _stowArmed;                    // 候选态：整理模式左键按下时命中的 proxy
     private Guid _stowProxyGuid;                // 收纳候选：proxy GUID
     private string _stowName;                   // 收纳候选：电池名（状态行用）
-    private Grasshopper.Kernel.IGH_DocumentObject _stowObject;  // 被收纳的画布电池（结算移除用）
+    private IGH_DocumentObject _stowObject;  // 被收纳的画布电池（结算移除用）
     private Bitmap _stowIcon;                   // 收纳候选图标快照 = 幽灵预览
     private int _hoverIndex = -1;           // 当前光标下的菜单项索引，-1 表示无
     private int _dropSector = -1;           // 当前拖动光标下的分区（电池拖动时高亮用）
@@ -479,7 +479,7 @@ namespace GHRadialDrawer
       {
         // EmitObject creates a new instance from the proxy id stored in the favourite; null means
         // no loaded proxy has that id.
-        Grasshopper.Kernel.IGH_DocumentObject obj =
+        IGH_DocumentObject obj =
           Instances.ComponentServer.EmitObject(item.Guid);
         if (obj == null)
         {
@@ -706,7 +706,7 @@ namespace GHRadialDrawer
       _ring.Follow(Cursor.Position);
       if (!_ring.Visible) { _ring.ResetProgress(); _ring.Show(); }    // 视觉起点 = 显示瞬间
       // 剩余 EditHoldMs-HoldRingDelayMs 走完一圈
-      _ring.SetProgress((ms - HoldRingDelayMs) / (float)(EditHoldMs - HoldRingDelayMs));
+      _ring.SetProgress((ms - HoldRingDelayMs) / (EditHoldMs - HoldRingDelayMs));
     }
 
     // ~ 按下沿（按压期只发一次）：左键已按住 → 尝试收集模式；
@@ -796,11 +796,9 @@ namespace GHRadialDrawer
       int sec = -1, pos = -1;
       if (CursorOverPopup())
       {
-        int s, q;
         // DropTargetAt gives the sector and the slot within it for the cursor point, using the
         // same anchor and window size the popup was laid out with.
-        _style.DropTargetAt(new PointF(p.X, p.Y), _sectorSizes, _anchor, _winSize, out s, out q);
-        sec = s; pos = q;
+        _style.DropTargetAt(new PointF(p.X, p.Y), _sectorSizes, _anchor, _winSize, out sec, out pos);
       }
       // Redraws only when the target changes.
       if (sec != _dropSector || pos != _dropPos) { _dropSector = sec; _dropPos = pos; _overlay.RefreshVisual(); }
@@ -874,8 +872,7 @@ namespace GHRadialDrawer
             ordinal++;
           }
         }
-        var se = new SectorEntry { Sector = sector, Id = id };
-        growing.Insert(insertIdx, se);
+        growing.Insert(insertIdx, new SectorEntry { Sector = sector, Id = id });
         FavoritesConfig.SaveFavorites(growing);
         added = true;
         // The slot is reported one-based, and only when the sector already held entries.
@@ -1261,15 +1258,15 @@ namespace GHRadialDrawer
         // preview sits where the item would land after insertion.
         int newCap = _sectorSizes[_dropSector] + 1;
         PointF pos = _style.GetInsertionPoint(_dropSector, _dropPos, newCap, _anchor, _winSize);
-        float sz = 26f;
+        float sz = RadialMenuLayout.IconSize;
         RectangleF r = new RectangleF(pos.X - sz / 2f, pos.Y - sz / 2f, sz, sz);
         if (icon != null)
         {
-          using (System.Drawing.Imaging.ImageAttributes ia = new System.Drawing.Imaging.ImageAttributes())
+          using (ImageAttributes ia = new ImageAttributes())
           {
             // The colour matrix keeps RGB and scales alpha to 0.55, drawing the icon
             // semi-transparent.
-            ia.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix(new float[][]
+            ia.SetColorMatrix(new ColorMatrix(new float[][]
             {
               new float[]{1,0,0,0,0},
               new float[]{0,1,0,0,0},
@@ -1308,9 +1305,7 @@ namespace GHRadialDrawer
       int sec = -1, pos = -1;
       if (CursorOverPopup())
       {
-        int s, q;
-        _style.DropTargetAt(new PointF(p.X, p.Y), _sectorSizes, _anchor, _winSize, out s, out q);
-        sec = s; pos = q;
+        _style.DropTargetAt(new PointF(p.X, p.Y), _sectorSizes, _anchor, _winSize, out sec, out pos);
       }
       if (sec != _dropSector || pos != _dropPos) { _dropSector = sec; _dropPos = pos; _overlay.RefreshVisual(); }
     }
@@ -1525,9 +1520,7 @@ namespace GHRadialDrawer
       int sec = -1, pos = -1;
       if (!overDel && CursorOverPopup())
       {
-        int s, q;
-        _style.DropTargetAt(pf, _sectorSizes, _anchor, _winSize, out s, out q);
-        sec = s; pos = q;
+        _style.DropTargetAt(pf, _sectorSizes, _anchor, _winSize, out sec, out pos);
       }
       if (sec != _dropSector || pos != _dropPos || overDel != _editOverDelete)
       { _dropSector = sec; _dropPos = pos; _editOverDelete = overDel; _overlay.RefreshVisual(); }
@@ -1641,8 +1634,7 @@ namespace GHRadialDrawer
             ordinal++;
           }
         }
-        var se = new SectorEntry { Sector = sector, Id = id };
-        growing.Insert(insertIdx, se);
+        growing.Insert(insertIdx, new SectorEntry { Sector = sector, Id = id });
         FavoritesConfig.SaveFavorites(growing);
         changed = true;
         return "已移动：「" + name + "」→ 分区 " + sector + " 第 " + (pos + 1) + " 位";
