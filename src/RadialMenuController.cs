@@ -847,36 +847,36 @@ namespace GHRadialDrawer
       {
         // Works on the stored entries rather than the resolved popup items, so the checks and the
         // insert see everything saved.
-        List<SectorEntry> ss = FavoritesConfig.LoadSectorEntries();
+        List<SectorEntry> saved = FavoritesConfig.LoadSectorEntries();
         // Duplicates are refused across all sectors, not just the target one.
-        foreach (SectorEntry z in ss) if (z.Id == id) return "「" + name + "」已在常用清单中，未重复添加";
+        foreach (SectorEntry entry in saved) if (entry.Id == id) return "「" + name + "」已在常用清单中，未重复添加";
         // Capacity comes from the radial layout only for the ring style; other styles allow 24
         // per sector.
         int cap = MenuStyles.CurrentKind == MenuStyleKind.Radial ? RadialMenuLayout.SectorTotalCapacity() : 24;
-        int span = 0;
-        foreach (SectorEntry z in ss) if (z.Sector == sector) span++;
-        if (span >= cap) return "分区 " + sector + " 已满（" + cap + " 个），未能添加「" + name + "」";
+        int inSector = 0;
+        foreach (SectorEntry entry in saved) if (entry.Sector == sector) inSector++;
+        if (inSector >= cap) return "分区 " + sector + " 已满（" + cap + " 个），未能添加「" + name + "」";
         // OrderBy is stable, so entries keep their saved order within each sector after grouping.
-        List<SectorEntry> growing = ss.OrderBy(x => x.Sector).ToList();
-        int insertIdx = growing.Count; int ordinal = 0;    // pos = 分区内索引
+        List<SectorEntry> ordered = saved.OrderBy(x => x.Sector).ToList();
+        int insertIdx = ordered.Count; int ordinal = 0;    // pos = 分区内索引
         // Example: sorted A(s0), B(s1), C(s1), D(s2); inserting into sector 1 at pos 1 skips A,
         // counts B as ordinal 0, then stops at C because ordinal 1 >= pos, giving A, B, new, C, D.
         // A pos past the sector's end stops at D, the first higher sector; with no higher sector
         // it appends.
-        for (int i = 0; i < growing.Count; i++)
+        for (int i = 0; i < ordered.Count; i++)
         {
-          if (growing[i].Sector >= sector)
+          if (ordered[i].Sector >= sector)
           {
-            if (growing[i].Sector > sector) { insertIdx = i; break; }
+            if (ordered[i].Sector > sector) { insertIdx = i; break; }
             if (ordinal >= pos) { insertIdx = i; break; }
             ordinal++;
           }
         }
-        growing.Insert(insertIdx, new SectorEntry { Sector = sector, Id = id });
-        FavoritesConfig.SaveFavorites(growing);
+        ordered.Insert(insertIdx, new SectorEntry { Sector = sector, Id = id });
+        FavoritesConfig.SaveFavorites(ordered);
         added = true;
         // The slot is reported one-based, and only when the sector already held entries.
-        return "已添加常用电池：「" + name + "」→ 分区 " + sector + (span > 0 ? " 第 " + (pos + 1) + " 位" : "");
+        return "已添加常用电池：「" + name + "」→ 分区 " + sector + (inSector > 0 ? " 第 " + (pos + 1) + " 位" : "");
       }
       catch (Exception ex) { return "添加失败：" + ex.Message; }
     }
@@ -896,8 +896,8 @@ namespace GHRadialDrawer
         // 按实例 Guid 回查
         for (int i = 0; i < doc.Objects.Count; i++)
         {
-          GH_DocumentObject iGo = doc.Objects[i] as GH_DocumentObject;
-          if (iGo != null && iGo.InstanceGuid == snapGuid) { target = iGo; break; }
+          GH_DocumentObject docObj = doc.Objects[i] as GH_DocumentObject;
+          if (docObj != null && docObj.InstanceGuid == snapGuid) { target = docObj; break; }
         }
         if (target == null || target.Attributes == null) { Log("复位跳过：快照对象已不在文档中（" + snapGuid + "）"); return ""; }
         // Recording the pivot event before changing Pivot lets Ctrl+Z undo the restore.
@@ -977,12 +977,12 @@ namespace GHRadialDrawer
     private static bool ResolveProxyFromObject(IGH_DocumentObject obj, out Guid proxyId, out string name)
     {
       proxyId = Guid.Empty; name = null;
-      GH_DocumentObject iGo = obj as GH_DocumentObject;
-      if (iGo == null) return false; // 命中对象不是 GH_DocumentObject → 无法解析
+      GH_DocumentObject docObj = obj as GH_DocumentObject;
+      if (docObj == null) return false; // 命中对象不是 GH_DocumentObject → 无法解析
 
       try
       {
-        Type objType = iGo.GetType();
+        Type objType = docObj.GetType();
 
         // === 打包电池专用通道 ===
         GH_Cluster cluster = obj as GH_Cluster;
@@ -1004,7 +1004,7 @@ namespace GHRadialDrawer
           }
           // 第二优先级：打包电池名称兜底匹配
           string clName = null;
-          try { clName = iGo.Name; } catch { }
+          try { clName = docObj.Name; } catch { }
           if (!string.IsNullOrEmpty(clName))
           {
             IGH_ObjectProxy bestLive = null;
@@ -1062,10 +1062,10 @@ namespace GHRadialDrawer
           else if (pType.IsAssignableFrom(objType) && compat == null) compat = p;
         }
         // Exact always beats compatible, even when the exact match is obsolete.
-        IGH_ObjectProxy hp = (exact != null) ? exact : compat;
-        if (hp != null && hp.Desc != null && !string.IsNullOrEmpty(hp.Desc.Name))
+        IGH_ObjectProxy typeHit = (exact != null) ? exact : compat;
+        if (typeHit != null && typeHit.Desc != null && !string.IsNullOrEmpty(typeHit.Desc.Name))
         {
-          proxyId = hp.Guid; name = hp.Desc.Name;
+          proxyId = typeHit.Guid; name = typeHit.Desc.Name;
           return true;
         }
         // === 名称兜底 ===
@@ -1074,13 +1074,13 @@ namespace GHRadialDrawer
         {
           // Name matching keeps the same preference: the first live match stops, otherwise the
           // first obsolete one.
-          if (p != null && p.Desc != null && string.Equals(p.Desc.Name, iGo.Name, StringComparison.Ordinal))
+          if (p != null && p.Desc != null && string.Equals(p.Desc.Name, docObj.Name, StringComparison.Ordinal))
           { if (!p.Obsolete) { nameHit = p; break; } if (nameHit == null) nameHit = p; }
         }
         if (nameHit != null && nameHit.Desc != null && !string.IsNullOrEmpty(nameHit.Desc.Name))
         {
           proxyId = nameHit.Guid; name = nameHit.Desc.Name;
-          Log("代理解析走名称兜底：" + name + "（实例 " + iGo.InstanceGuid + "）");
+          Log("代理解析走名称兜底：" + name + "（实例 " + docObj.InstanceGuid + "）");
           return true;
         }
       }
@@ -1381,7 +1381,7 @@ namespace GHRadialDrawer
     private static bool FavoritesContains(Guid id)
     {
       // A read failure counts as not favourited, so FinishStow then attempts an insert.
-      try { List<SectorEntry> ss = FavoritesConfig.LoadSectorEntries(); for (int i = 0; i < ss.Count; i++) if (ss[i].Id == id) return true; } catch { }
+      try { List<SectorEntry> saved = FavoritesConfig.LoadSectorEntries(); for (int i = 0; i < saved.Count; i++) if (saved[i].Id == id) return true; } catch { }
       return false;
     }
 
@@ -1393,9 +1393,9 @@ namespace GHRadialDrawer
       if (obj == null || obj.Attributes == null) return;
       // Only a GH_DocumentObject supplies the InstanceGuid used for the later lookup; other kinds
       // leave the snapshot invalid.
-      GH_DocumentObject iGo = obj as GH_DocumentObject;
-      if (iGo == null) return;
-      try { _snapInstanceGuid = iGo.InstanceGuid; _snapPivot = obj.Attributes.Pivot; _snapValid = true; Log("复位快照登记：" + iGo.Name + " Pivot=" + _snapPivot.ToString()); }
+      GH_DocumentObject docObj = obj as GH_DocumentObject;
+      if (docObj == null) return;
+      try { _snapInstanceGuid = docObj.InstanceGuid; _snapPivot = obj.Attributes.Pivot; _snapValid = true; Log("复位快照登记：" + docObj.Name + " Pivot=" + _snapPivot.ToString()); }
       catch (Exception ex) { Log("复位快照失败：" + ex.Message); }
     }
 
@@ -1586,13 +1586,13 @@ namespace GHRadialDrawer
       changed = false;
       try
       {
-        List<SectorEntry> ss = FavoritesConfig.LoadSectorEntries();
+        List<SectorEntry> saved = FavoritesConfig.LoadSectorEntries();
         // Refuses when one entry or fewer remain, so this method never empties the saved list.
-        if (ss.Count <= 1) return "至少保留一个电池，无法移除「" + name + "」";
+        if (saved.Count <= 1) return "至少保留一个电池，无法移除「" + name + "」";
         List<SectorEntry> kept = new List<SectorEntry>();
         bool removed = false;
         // Only the first entry with the id is dropped.
-        foreach (SectorEntry z in ss) { if (!removed && z.Id == id) { removed = true; } else { kept.Add(z); } }
+        foreach (SectorEntry entry in saved) { if (!removed && entry.Id == id) { removed = true; } else { kept.Add(entry); } }
         if (!removed) return "「" + name + "」不在常用清单中";
         FavoritesConfig.SaveFavorites(kept);
         changed = true;
@@ -1607,35 +1607,35 @@ namespace GHRadialDrawer
       changed = false;
       try
       {
-        List<SectorEntry> ss = FavoritesConfig.LoadSectorEntries();
+        List<SectorEntry> saved = FavoritesConfig.LoadSectorEntries();
         int srcIdx = -1, srcSec = -1;
-        for (int i = 0; i < ss.Count; i++) { if (ss[i].Id == id) { srcIdx = i; srcSec = ss[i].Sector; break; } }
+        for (int i = 0; i < saved.Count; i++) { if (saved[i].Id == id) { srcIdx = i; srcSec = saved[i].Sector; break; } }
         if (srcIdx < 0) return "「" + name + "」不在常用清单中";
         // Capacity is checked only across sectors; a move within one sector never changes its
         // count.
         if (srcSec != sector)
         {
           int cap = MenuStyles.CurrentKind == MenuStyleKind.Radial ? RadialMenuLayout.SectorTotalCapacity() : 24;
-          int span = 0;
-          foreach (SectorEntry z in ss) if (z.Sector == sector) span++;
-          if (span >= cap) return "分区 " + sector + " 已满（" + cap + " 个），未能移动「" + name + "」";
+          int inSector = 0;
+          foreach (SectorEntry entry in saved) if (entry.Sector == sector) inSector++;
+          if (inSector >= cap) return "分区 " + sector + " 已满（" + cap + " 个），未能移动「" + name + "」";
         }
         // Removing before finding the insert index means pos counts the sector's other entries;
         // moving B in sector 1 [B,C,D] to pos 2 gives [C,D,B].
-        ss.RemoveAt(srcIdx);   // 先移除再按目标序号重插
-        List<SectorEntry> growing = ss.OrderBy(x => x.Sector).ToList();
-        int insertIdx = growing.Count; int ordinal = 0;   // 未找到位置 → 插到末尾
-        for (int i = 0; i < growing.Count; i++)
+        saved.RemoveAt(srcIdx);   // 先移除再按目标序号重插
+        List<SectorEntry> ordered = saved.OrderBy(x => x.Sector).ToList();
+        int insertIdx = ordered.Count; int ordinal = 0;   // 未找到位置 → 插到末尾
+        for (int i = 0; i < ordered.Count; i++)
         {
-          if (growing[i].Sector >= sector)
+          if (ordered[i].Sector >= sector)
           {
-            if (growing[i].Sector > sector) { insertIdx = i; break; }
+            if (ordered[i].Sector > sector) { insertIdx = i; break; }
             if (ordinal >= pos) { insertIdx = i; break; }
             ordinal++;
           }
         }
-        growing.Insert(insertIdx, new SectorEntry { Sector = sector, Id = id });
-        FavoritesConfig.SaveFavorites(growing);
+        ordered.Insert(insertIdx, new SectorEntry { Sector = sector, Id = id });
+        FavoritesConfig.SaveFavorites(ordered);
         changed = true;
         return "已移动：「" + name + "」→ 分区 " + sector + " 第 " + (pos + 1) + " 位";
       }
