@@ -103,14 +103,14 @@ namespace GHRadialDrawer
             if (kind == MenuStyleKind.Radial)
             {
                 int cap = RadialMenuLayout.SectorTotalCapacity();
-                int[] sizes = new int[8];
+                int[] sizes = new int[RadialMenuLayout.SectorCount];
                 List<int> overflow = new List<int>();
                 foreach (KeyValuePair<int, int> kv in counts)
                 {
                     int sector = kv.Key;
                     // An out-of-range sector places nothing directly; all its entries go to the
                     // overflow list.
-                    if (sector < 0 || sector >= 8)
+                    if (sector < 0 || sector >= RadialMenuLayout.SectorCount)
                     {
                         for (int i = 0; i < kv.Value; i++) overflow.Add(sector);
                         continue;
@@ -171,7 +171,7 @@ namespace GHRadialDrawer
                 // needed at 24 rows each, capped at 8; counts {0:30, 2:5} give total 35, so 2
                 // columns by total and 3 by the highest column, so 3 columns.
                 int needed = Math.Max(maxColumn + 1, trailing);
-                if (needed > 8) needed = 8;
+                if (needed > RadialMenuLayout.SectorCount) needed = RadialMenuLayout.SectorCount;
 
                 int[] sizes = new int[needed];
                 int overflow = negativeCount;
@@ -250,7 +250,7 @@ namespace GHRadialDrawer
                             // legacySector advances only on valid GUID lines, so ten bare GUIDs
                             // land in sectors 0 to 7 and then 0 and 1, whatever blank or comment
                             // lines lie between them.
-                            e.Sector = legacySector % 8;
+                            e.Sector = legacySector % RadialMenuLayout.SectorCount;
                             e.Id = id;
                             result.Add(e);
                             legacySector++;
@@ -275,7 +275,7 @@ namespace GHRadialDrawer
                 for (int i = 0; i < defaults.Count; i++)
                 {
                     SectorEntry se = new SectorEntry();
-                    se.Sector = i % 8;   // 默认清单：直接铺到 8 个扇区
+                    se.Sector = i % RadialMenuLayout.SectorCount;   // 默认清单：直接铺到 8 个扇区
                     se.Id = defaults[i];
                     result.Add(se);
                 }

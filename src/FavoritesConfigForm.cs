@@ -557,7 +557,7 @@ namespace GHRadialDrawer
                 // column 1 holds 3, so it returns 1; if both are full, it returns 2.
                 if (_kind == MenuStyleKind.Radial)
                 {
-                    for (int s = 0; s < 8; s++)
+                    for (int s = 0; s < RadialMenuLayout.SectorCount; s++)
                         if (CountInSector(s) < RadialMenuLayout.SectorTotalCapacity())
                             return s;
                     return 0;
@@ -566,7 +566,7 @@ namespace GHRadialDrawer
                 foreach (var it in _items) if (it.Sector + 1 > maxSec) maxSec = it.Sector + 1;
                 for (int i = 0; i < maxSec; i++)
                     if (CountInSector(i) < 24) return i;
-                return (maxSec < 8) ? maxSec : 0;
+                return (maxSec < RadialMenuLayout.SectorCount) ? maxSec : 0;
             }
 
             private int CountInSector(int sector)
@@ -591,13 +591,13 @@ namespace GHRadialDrawer
                 // and [2, 0, 1, 0, 0, 0, 0, 0] for the ring.
                 if (_kind == MenuStyleKind.Radial)
                 {
-                    var single = new int[8];
+                    var single = new int[RadialMenuLayout.SectorCount];
                     foreach (var it in _items) if (it.Sector >= 0 && it.Sector < single.Length) single[it.Sector]++;
                     return single;
                 }
                 int sectors = 1;
                 foreach (var it in _items) if (it.Sector + 1 > sectors) sectors = it.Sector + 1;
-                if (sectors > 8) sectors = 8;
+                if (sectors > RadialMenuLayout.SectorCount) sectors = RadialMenuLayout.SectorCount;
                 var sizes = new int[sectors];
                 foreach (var it in _items) if (it.Sector >= 0 && it.Sector < sectors) sizes[it.Sector]++;
                 return sizes;
@@ -679,7 +679,7 @@ namespace GHRadialDrawer
                         var sz = _dragIcon.Size;
                         // Scales the icon so its longer side is 26 content units, centred on the
                         // cursor. Example: a 24 by 16 icon becomes about 26 by 17.
-                        float s = 26f / Math.Max(sz.Width, sz.Height);
+                        float s = RadialMenuLayout.IconSize / Math.Max(sz.Width, sz.Height);
                         float dw = sz.Width * s, dh = sz.Height * s;
                         var rect = new Rectangle((int)(_dragPt.X - dw / 2f), (int)(_dragPt.Y - dh / 2f),
                             (int)Math.Max(1f, dw), (int)Math.Max(1f, dh));
@@ -846,7 +846,7 @@ namespace GHRadialDrawer
                 _dragPt = dropPt;
                 var sizes = CurrentSizes();
                 // 列表模式：拖到最右侧"新增分区"槽位时扩充预览窗口，尺寸随新分区变化
-                if (_kind == MenuStyleKind.List && sizes.Length < 8)
+                if (_kind == MenuStyleKind.List && sizes.Length < RadialMenuLayout.SectorCount)
                 {
                     var tmpWin = _style.GetWindowSize(BuildEntries(), sizes);
                     float shiftX = tmpWin.Width + 4f;
