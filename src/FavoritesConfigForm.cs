@@ -549,7 +549,6 @@ namespace GHRadialDrawer
             // 左侧"添加 >>"用：找第一个未满的分区，否则新增分区（最多 8 个），都满则取 0
             public int FindOpenSector()
             {
-                RecountTags();
                 // The ring style takes the first of sectors 0 to 7 that is below the layout's
                 // capacity, or 0 when all are full. The list style checks existing columns up to
                 // the highest used sector at 24 each. If all are full, it opens the next column
@@ -591,9 +590,9 @@ namespace GHRadialDrawer
                 // and [2, 0, 1, 0, 0, 0, 0, 0] for the ring.
                 if (_kind == MenuStyleKind.Radial)
                 {
-                    var single = new int[RadialMenuLayout.SectorCount];
-                    foreach (var it in _items) if (it.Sector >= 0 && it.Sector < single.Length) single[it.Sector]++;
-                    return single;
+                    var ringSizes = new int[RadialMenuLayout.SectorCount];
+                    foreach (var it in _items) if (it.Sector >= 0 && it.Sector < ringSizes.Length) ringSizes[it.Sector]++;
+                    return ringSizes;
                 }
                 int sectors = 1;
                 foreach (var it in _items) if (it.Sector + 1 > sectors) sectors = it.Sector + 1;
@@ -862,11 +861,7 @@ namespace GHRadialDrawer
                 _dragSizes = sizes;
                 List<FavoriteEntry> entries; PointF anchor; SizeF win; PointF[] points;
                 LayoutPreview(out entries, out anchor, out win, out points);
-                int sector;
-                int pos;
-                _style.DropTargetAt(new PointF(dropPt.X, dropPt.Y), sizes, anchor, win, out sector, out pos);
-                _dropSector = sector;
-                _dropPos = pos;
+                _style.DropTargetAt(dropPt, sizes, anchor, win, out _dropSector, out _dropPos);
                 Invalidate();
             }
 
@@ -891,8 +886,8 @@ namespace GHRadialDrawer
                     // 画布内重排：先移除源项，若留在原分区且目标在其后，目标位置前移 1 再插回
                     int src = payload.SourceIndex;
                     if (src < 0 || src >= _items.Count) return;
-                    var src2 = _items[src];
-                    if (src2.Sector == sector)
+                    var moved = _items[src];
+                    if (moved.Sector == sector)
                     {
                         int srcPos = 0;
                         for (int i = 0; i < src; i++) if (_items[i].Sector == sector) srcPos++;
@@ -904,9 +899,9 @@ namespace GHRadialDrawer
                     // the sector before FlatIndexOf looks up the slot.
                     if (pos > countAfter) pos = countAfter;
                     if (pos < 0) pos = 0;
-                    src2.Sector = sector;
-                    _items.Insert(FlatIndexOf(sector, pos), src2);
-                    _selected = _items.IndexOf(src2);
+                    moved.Sector = sector;
+                    _items.Insert(FlatIndexOf(sector, pos), moved);
+                    _selected = _items.IndexOf(moved);
                 }
                 else
                 {
@@ -921,8 +916,8 @@ namespace GHRadialDrawer
                     // too.
                     var newItem = payload.Item;
                     newItem.Sector = sector;
-                    int countAfter2 = CountInSector(sector);
-                    if (pos > countAfter2) pos = countAfter2;
+                    int countAfter = CountInSector(sector);
+                    if (pos > countAfter) pos = countAfter;
                     if (pos < 0) pos = 0;
                     _items.Insert(FlatIndexOf(sector, pos), newItem);
                     _selected = _items.IndexOf(newItem);
@@ -941,8 +936,6 @@ namespace GHRadialDrawer
                 _internalDragArmed = false;
                 Invalidate();
             }
-
-            private void RecountTags() { }
         }
     }
 }
