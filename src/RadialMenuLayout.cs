@@ -64,7 +64,7 @@ namespace GHRadialDrawer
             float radius = RingRadius(ring);
             // The chord angle 2·asin(spacing/2/radius) keeps adjacent centers IconSpacing (34)
             // apart; ring 0 gives about 36.7° and ring 1 about 21.3°.
-            return 2f * (float)Math.Asin((double)(IconSpacing / 2f / radius)) * 180f / (float)Math.PI;
+            return 2f * (float)Math.Asin(IconSpacing / 2f / radius) * 180f / (float)Math.PI;
         }
 
         /* Maximum items per ring; outer circumferences fit more. */
@@ -138,25 +138,25 @@ namespace GHRadialDrawer
          */
         public static void ComputeSector(int[] sizes, PointF[] pts)
         {
-            int pi = 0;
+            int next = 0;
             for (int s = 0; s < sizes.Length && s < SectorCount; s++)
             {
                 float sectorCenter = SectorCenterAngle(s) * (float)Math.PI / 180f;
                 int sectorRemaining = sizes[s];
                 // Each sector restarts at ring 0; items beyond a sector's total capacity get no
                 // point.
-                for (int ring = 0; ring < MaxRings && sectorRemaining > 0 && pi < pts.Length; ring++)
+                for (int ring = 0; ring < MaxRings && sectorRemaining > 0 && next < pts.Length; ring++)
                 {
                     int cap = Math.Min(RingCapacity(ring), sectorRemaining);
                     float radius = RingRadius(ring);
                     float angStep = RingAngleStep(ring) * (float)Math.PI / 180f;
-                    for (int j = 0; j < cap && pi < pts.Length; j++, pi++)
+                    for (int j = 0; j < cap && next < pts.Length; j++, next++)
                     {
                         // Items center on the sector's axis: with cap 2 they sit at −0.5 and +0.5
                         // steps from it.
                         float a = sectorCenter + (j - (cap - 1) / 2f) * angStep;
                         // Coordinates are relative to the hub center at the origin.
-                        pts[pi] = new PointF(radius * (float)Math.Cos(a),
+                        pts[next] = new PointF(radius * (float)Math.Cos(a),
                                              radius * (float)Math.Sin(a));
                     }
                     sectorRemaining -= cap;
